@@ -3,7 +3,6 @@ using Crestron.SimplSharp;
 
 namespace Janus.Timer
 {
-	public delegate void TimerCallback( AsyncTimer from );
 
 	public class AsyncTimer 
 	{
