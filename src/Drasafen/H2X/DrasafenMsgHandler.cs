@@ -35,7 +35,7 @@ namespace Drasafen.H2X
 			// look for \u0005UUW in buffer.
 			if (inpBuf.Contains ("\u0005UUW") && inpBuf.Length > 6) {
 				// we've found a start of a serial message from the switcher.
-				int buffStart = inpBuf.IndexOf ("\u0005UUW");
+				int buffStart = inpBuf.IndexOf ("\u0005UUW", StringComparison.Ordinal);
 				int buffLen = inpBuf.Length - buffStart;
 				string newBuf = inpBuf.Substring (buffStart, buffLen);	// make a new buffer from the start if the \u0005UUW
 				_debug.PrintLine ("RS232Listen newBuf[" + newBuf + "]");
@@ -55,11 +55,11 @@ namespace Drasafen.H2X
 								// we have a complete message
 								// processes and remove from outpBuf
 
-								string msg = newBuf.Substring (6, newBuf.Length - 6);
+								string msg = newBuf.Substring (6, len);
 								_debug.PrintLine ("complete message=" + msg);
 
 								// find the start of the message in the inpBuffer
-								int strPos = inpBuf.IndexOf ("\u0005UUW");
+								int strPos = inpBuf.IndexOf ("\u0005UUW", StringComparison.Ordinal);
 
 								inpBuf = inpBuf.Substring (strPos + 6 + len);
 
@@ -122,7 +122,7 @@ namespace Drasafen.H2X
                         _debug.PrintLine("OnHandleInput serial ACK ");
 						pass = true;
 						NetworkResponseReceived();  // reset timeout
-						int thisMsg=inputBuffer.IndexOf ("\u0005UUW");
+						int thisMsg=inputBuffer.IndexOf ("\u0005UUW", StringComparison.Ordinal);
 						inputBuffer = inputBuffer.Substring (thisMsg + 7);
 					}
 				} else {
@@ -138,7 +138,7 @@ namespace Drasafen.H2X
 			}
 			_debug.PrintLine("Serial end"+inputBuffer.Length.ToString());
 		    var newLineIndex = inputBuffer.IndexOf("\r\n");
-			if (newLineIndex > inputBuffer.IndexOf ("\u0005UUW") && inputBuffer.IndexOf ("\u0005UUW") > -1) {
+			if (newLineIndex > inputBuffer.IndexOf ("\u0005UUW", StringComparison.Ordinal) && inputBuffer.IndexOf ("\u0005UUW", StringComparison.Ordinal) > -1) {
 				_debug.PrintLine ("<cr><lf> in serial msg");
 				newLineIndex = -1;
 			}
