@@ -16,7 +16,14 @@ namespace Janus.Discovery
 
 		public UpnpDiscoverer ()
 		{
+			httpFetch.Initialise (null);
+			SsdpAddress = "239.255.255.250";
 		}
+
+		/// <summary>
+		/// The address StartDiscovery sends the M-SEARCH to.
+		/// </summary>
+		public string SsdpAddress { get; set; }
 
 		public string PrinterName 
 		{
@@ -37,7 +44,7 @@ namespace Janus.Discovery
 			udp.DataRX += new Socket.J_SocketRXEventHandler (DataReceive);
 			udp.SocketStatusChange += new Socket.J_SocketStatusChangeEventHandler (OnConnectionChange);
 
-			udp.ConnectTo ("239.255.255.250", 1900);
+			udp.ConnectTo (SsdpAddress, 1900);
 		}
 
 		private void OnConnectionChange( Socket socket, Socket.J_SocketStatus status )
