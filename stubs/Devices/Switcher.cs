@@ -66,7 +66,7 @@ namespace Devices
                 {
                     client = _listener.AcceptTcpClient();
                 }
-                catch (SocketException)
+                catch (Exception e) when (e is SocketException || e is InvalidOperationException)
                 {
                     return;
                 }
