@@ -386,7 +386,7 @@ namespace Janus.Comms
                                                 {
                                                     secondaryBuffer[posInSecondaryBuffer] = RXBuffer[j];
                                                     if (hasMask)
-                                                        secondaryBuffer[posInSecondaryBuffer] = (byte)(secondaryBuffer[m] ^ mask[m % 4]);
+                                                        secondaryBuffer[posInSecondaryBuffer] = (byte)(secondaryBuffer[posInSecondaryBuffer] ^ mask[m % 4]);
                                                 }
                                             }
                                             break;
