@@ -405,8 +405,17 @@ namespace Janus.Xml
 		}
 
 		
+		/// <summary>
+		/// Sets the child element key, added when missing, to the value of value.
+		/// </summary>
 		public void SetValue(string key, Element value)
 		{
+			if( IsNull() )
+			{
+				return;
+			}
+
+			_element.SetElementValue(_element.GetDefaultNamespace() + key, value.GetValueAsString());
 		}
 
 		public XElement GetXElement ()
