@@ -1,5 +1,10 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Janus.Comms;
 using Janus.MessageHandler;
+using Xunit;
 
 namespace Janus.Tests
 {
@@ -9,10 +14,14 @@ namespace Janus.Tests
     internal class LineHandler : Janus.MessageHandler.MessageHandler
     {
         private readonly List<string> _replies = new List<string>();
+        public readonly List<int> States = new List<int>();
 
-        public LineHandler()
+        public LineHandler(int deferredConnectTime = 3000, int delayBetweenMessages = 0)
         {
             PING_TIME_PERIOD = 0;
+            DEFERRED_CONNECT_TIME = deferredConnectTime;
+            DELAY_BETWEEN_MESSAGES = delayBetweenMessages;
+            onConnectStateChanged += (newState, oldState) => { lock (States) States.Add(newState); };
         }
 
         public List<string> Replies
@@ -32,6 +41,180 @@ namespace Janus.Tests
             NetworkResponseReceived();
             lock (_replies) _replies.Add(inputBuffer.Substring(0, end));
             return inputBuffer.Substring(end + 1);
+        }
+    }
+
+    /// <summary>
+    /// A link that connects at once, keeps what is sent, and gives replies and drops when told.
+    /// </summary>
+    internal class FakeLink : CommsInterface
+    {
+        private readonly List<string> _sent = new List<string>();
+        public int Connects;
+
+        public event ConnectionStatusChangedEventHandler onConnectionStatusChanged;
+        public event ReceivedFromNetworkEventHandler onReceivedFromNetwork;
+
+        public bool IsConnected
+        {
+            get { return true; }
+        }
+
+        public List<string> Sent
+        {
+            get { lock (_sent) return new List<string>(_sent); }
+        }
+
+        public void Connect()
+        {
+            Interlocked.Increment(ref Connects);
+            onConnectionStatusChanged(true);
+        }
+
+        public void Disconnect()
+        {
+            onConnectionStatusChanged(false);
+        }
+
+        public void SendData(byte[] data)
+        {
+            lock (_sent) _sent.Add(Encoding.UTF8.GetString(data));
+        }
+
+        public void Reply(string text)
+        {
+            onReceivedFromNetwork(Encoding.UTF8.GetBytes(text));
+        }
+
+        public void Drop()
+        {
+            onConnectionStatusChanged(false);
+        }
+    }
+
+    public class MessageHandlerTests
+    {
+        private static FakeLink Open(LineHandler handler)
+        {
+            FakeLink link = new FakeLink();
+            handler.Initialize(link);
+            handler.OpenComms();
+            return link;
+        }
+
+        [Fact]
+        public void OneMessageIsInFlightUntilItsReplyIsHandled()
+        {
+            LineHandler handler = new LineHandler();
+            FakeLink link = Open(handler);
+
+            handler.AddMessage(new MessageItem("A\n"));
+            handler.AddMessage(new MessageItem("B\n"));
+            Assert.Equal(new[] { "A\n" }, link.Sent);
+
+            link.Reply("done ");
+            Assert.Equal(new[] { "A\n" }, link.Sent);
+            link.Reply("A\n");
+            Assert.Equal(new[] { "done A" }, handler.Replies);
+            Assert.Equal(new[] { "A\n", "B\n" }, link.Sent);
+        }
+
+        [Fact]
+        public void DelayBetweenMessagesHoldsTheNextMessage()
+        {
+            LineHandler handler = new LineHandler(delayBetweenMessages: 300);
+            FakeLink link = Open(handler);
+
+            handler.AddMessage(new MessageItem("A\n"));
+            handler.AddMessage(new MessageItem("B\n"));
+            link.Reply("ok\n");
+            Assert.Single(link.Sent);
+            Assert.True(SpinWait.SpinUntil(() => link.Sent.Count == 2, 3000));
+        }
+
+        [Fact]
+        public void NewerTaggedMessageBlanksQueuedBlocksOfItsTag()
+        {
+            LineHandler handler = new LineHandler();
+            FakeLink link = Open(handler);
+
+            handler.AddMessage(new MessageItem("first\n"));
+            handler.AddMessage(new MessageItem("vol 10\n", "VOL"));
+            handler.AddMessage(new MessageItem("scene 1 start\n", "SCENE", BlockTagsType.BLOCKSTART, -1));
+            handler.AddMessage(new MessageItem("scene 1 more\n", "SCENE", BlockTagsType.INBLOCK, -1));
+            handler.AddMessage(new MessageItem("scene 1 end\n", "SCENE", BlockTagsType.BLOCKEND, -1));
+            handler.AddMessage(new MessageItem("mute\n", "MUTE"));
+            handler.AddMessage(new MessageItem("vol 20\n", "VOL", BlockTagsType.SINGLE, -1));
+            handler.AddMessage(new MessageItem("scene 2 start\n", "SCENE", BlockTagsType.BLOCKSTART, -1));
+            handler.AddMessage(new MessageItem("scene 2 end\n", "SCENE", BlockTagsType.BLOCKEND, -1));
+            for (int i = 0; i < 5; i++)
+            {
+                link.Reply("ok\n");
+            }
+
+            Assert.Equal(new[] { "first\n", "mute\n", "vol 20\n", "scene 2 start\n", "scene 2 end\n" }, link.Sent);
+        }
+
+        [Fact]
+        public void UnansweredMessageIsResentThenTheLinkReconnects()
+        {
+            LineHandler handler = new LineHandler();
+            FakeLink link = Open(handler);
+
+            handler.AddMessage(new MessageItem("A\n", 50, 2));
+            Assert.True(SpinWait.SpinUntil(() => link.Connects == 2, 3000));
+            Assert.Equal(new[] { "A\n", "A\n", "A\n" }, link.Sent);
+        }
+
+        [Fact]
+        public void UnansweredMessageWithRetriesBelowZeroLetsTheQueueMoveOn()
+        {
+            LineHandler handler = new LineHandler();
+            FakeLink link = Open(handler);
+
+            handler.AddMessage(new MessageItem("A\n", 50, -2));
+            handler.AddMessage(new MessageItem("B\n"));
+            Assert.True(SpinWait.SpinUntil(() => link.Sent.Count == 2, 3000));
+            Assert.Equal(new[] { "A\n", "B\n" }, link.Sent);
+            Assert.Equal(1, link.Connects);
+        }
+
+        [Fact]
+        public void DroppedLinkRequeuesTheBlockInFlightAndReconnects()
+        {
+            LineHandler handler = new LineHandler(deferredConnectTime: 100);
+            FakeLink link = Open(handler);
+            handler.AddMessage(new MessageItem("start\n", "S", BlockTagsType.BLOCKSTART, -1));
+            handler.AddMessage(new MessageItem("end\n", "S", BlockTagsType.BLOCKEND, -1));
+            link.Reply("ok\n");
+
+            link.Drop();
+            Assert.Equal(1, link.Connects);
+            Assert.True(SpinWait.SpinUntil(() => link.Connects == 2, 3000));
+            Assert.Equal(new[] { MessageHandler.MessageHandler.CONNECTED, MessageHandler.MessageHandler.OPERATIONAL,
+                MessageHandler.MessageHandler.NOT_CONNECTED, MessageHandler.MessageHandler.CREATING_CONNECTION,
+                MessageHandler.MessageHandler.CONNECTED, MessageHandler.MessageHandler.OPERATIONAL }, handler.States);
+
+            handler.AddMessage(new MessageItem("next\n"));
+            link.Reply("ok\n");
+            link.Reply("ok\n");
+            Assert.Equal(new[] { "start\n", "end\n", "start\n", "end\n", "next\n" }, link.Sent);
+        }
+
+        [Fact]
+        public void ClosedCommsNeitherResendNorReconnect()
+        {
+            LineHandler handler = new LineHandler(deferredConnectTime: 50);
+            FakeLink link = Open(handler);
+            handler.AddMessage(new MessageItem("A\n", 50, 2));
+            handler.AddMessage(new MessageItem("B\n"));
+
+            handler.CloseComms();
+            link.Drop();
+            Thread.Sleep(300);
+
+            Assert.Equal(new[] { "A\n" }, link.Sent);
+            Assert.Equal(1, link.Connects);
         }
     }
 }
