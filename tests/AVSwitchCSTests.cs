@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -24,6 +25,12 @@ namespace Janus.Tests
             Driver.AudioOutputToInputDelegate = (output, input) => Record("Audio " + output + " " + input);
             Driver.VolumeDelegate = (output, value) => Record("Volume " + output + " " + value);
             Driver.MuteMAudioDelegate = (output, value) => Record("MuteM " + output + " " + value);
+            Driver.CECPowerHDMIDelegate = (output, power) => Record("CecHdmi " + output + " " + power);
+            Driver.CECPowerHDBTDelegate = (output, power) => Record("CecHdbt " + output + " " + power);
+            Driver.MuteSFDIFDelegate = (output, value) => Record("MuteSpdif " + output + " " + value);
+            Driver.MuteAudioDelegate = (output, value) => Record("Mute " + output + " " + value);
+            Driver.VolumeFixDelegate = (output, value) => Record("VolumeFix " + output + " " + value);
+            Driver.EQDelegate = (output, value) => Record("EQ " + output + " " + value);
             Driver.TheSerialTXDelegate = str => Record("TX " + str);
             Driver.SerialRoutingOutputDelegate = (port, str) => Record("Out " + port + " " + str);
             Driver.SerialRoutingInputDelegate = (port, str) => Record("In " + port + " " + str);
@@ -68,9 +75,10 @@ namespace Janus.Tests
         {
             Switcher switcher = new Switcher(0);
             switcher.Start();
+            int port = switcher.Port;
             Host host = new Host();
 
-            host.Driver.CreateTCPConnection("127.0.0.1", (ushort)switcher.Port);
+            host.Driver.CreateTCPConnection("127.0.0.1", (ushort)port);
             Assert.Equal(new[] { "Status CONNECTED", "State 1" }, host.Calls);
 
             host.Driver.SetAudioOutputToInput(4, 23);
@@ -79,6 +87,11 @@ namespace Janus.Tests
             switcher.Stop();
             Assert.True(SpinWait.SpinUntil(() => host.Calls.Contains("State 0"), 5000));
             Assert.Equal(new[] { "Status DISCONNECTED", "State 0" }, host.Calls.Skip(4));
+
+            Switcher again = new Switcher(port);
+            again.Start();
+            Assert.True(SpinWait.SpinUntil(() => host.Count("State 1") == 2, 10000));
+            again.Stop();
         }
 
         [Fact]
@@ -136,6 +149,36 @@ namespace Janus.Tests
             {
                 driver.ConsoleCommand("debug -all -off");
                 System.Console.SetOut(standardOutput);
+            }
+        }
+
+        [Fact]
+        public void EachCommandIsWordedAndItsReplyGivesFeedback()
+        {
+            Host host = Host.Serial("H2X");
+            (Action Call, string Sent, string Feedback)[] commands =
+            {
+                (() => host.Driver.SetCECPower(2, 1, 1), "SET CEC_PWR hdmiout2 on", "CecHdmi 2 1"),
+                (() => host.Driver.SetCECPower(3, 0, 2), "SET CEC_PWR hdbtout3 off", "CecHdbt 3 0"),
+                (() => host.Driver.SetMute(4, 1, 1), "SET MUTE spdifout4 on", "MuteSpdif 4 1"),
+                (() => host.Driver.SetMute(5, 0, 0), "SET MUTE audioout5 off", "Mute 5 0"),
+                (() => host.Driver.SetVolumeFix(6, 1), "SET VOLGAIN_FIX audioout6 on", "VolumeFix 6 1"),
+                (() => host.Driver.EnableEQ(7, 1), "SET EQ_FN audioout7 on", "EQ 7 1"),
+                (() => host.Driver.SetAudioSWMode(1), "SET AUDIOSW_M on", null),
+                (() => host.Driver.SetPreset(1), "SAVE PRESET 1", null),
+                (() => host.Driver.RecallPreset(2), "RESTORE PRESET 2", null),
+                (() => host.Driver.SetPresetV(3), "SAVE PRESET_V 3", null),
+                (() => host.Driver.RecallPresetV(4), "RESTORE PRESET_V 4", null),
+                (() => host.Driver.SetPresetA(5), "SAVE PRESET_A 5", null),
+                (() => host.Driver.RecallPresetA(20), "RESTORE PRESET_A 20", null),
+            };
+
+            foreach ((Action call, string sent, string feedback) in commands)
+            {
+                call();
+                Assert.Equal(sent + "\r\n", host.Sent);
+                host.Driver.SetSerialRx(sent.Replace("SET ", "") + "\r\n");
+                Assert.Equal(feedback == null ? 0 : 2, host.Count(feedback));
             }
         }
 
