@@ -16,8 +16,9 @@ namespace Janus.Tests
         private readonly List<string> _replies = new List<string>();
         public readonly List<int> States = new List<int>();
 
-        public LineHandler(int deferredConnectTime = 3000, int delayBetweenMessages = 0)
+        public LineHandler(int deferredConnectTime = 3000, int delayBetweenMessages = 0, int echoTimeout = 0)
         {
+            ECHO_CHAR_CONNECTION_TIMEOUT = echoTimeout;
             PING_TIME_PERIOD = 0;
             DEFERRED_CONNECT_TIME = deferredConnectTime;
             DELAY_BETWEEN_MESSAGES = delayBetweenMessages;
@@ -94,10 +95,10 @@ namespace Janus.Tests
 
     public class MessageHandlerTests
     {
-        private static FakeLink Open(LineHandler handler)
+        private static FakeLink Open(LineHandler handler, bool spacedWithEcho = false)
         {
             FakeLink link = new FakeLink();
-            handler.Initialize(link);
+            handler.Initialize(link, spacedWithEcho, spacedWithEcho);
             handler.OpenComms();
             return link;
         }
@@ -133,6 +134,73 @@ namespace Janus.Tests
         }
 
         [Fact]
+        public void ReconnectInsideTheDelayLetsTheQueueMoveOn()
+        {
+            LineHandler handler = new LineHandler(delayBetweenMessages: 300);
+            FakeLink link = Open(handler);
+
+            handler.AddMessage(new MessageItem("A\n"));
+            handler.AddMessage(new MessageItem("B\n"));
+            link.Reply("ok\n");
+            handler.Reconnect();
+            Assert.Equal(new[] { "A\n", "B\n" }, link.Sent);
+        }
+
+        [Fact]
+        public void MessageQueuedWhileTheLinkIsDownGoesOutWhenItConnects()
+        {
+            LineHandler handler = new LineHandler();
+            FakeLink link = Open(handler);
+            link.Drop();
+
+            handler.AddMessage(new MessageItem("A\n"));
+            Assert.Equal(2, link.Connects);
+            Assert.Equal(new[] { "A\n" }, link.Sent);
+        }
+
+        [Fact]
+        public void AfterABlockATimeoutResendsTheUnansweredMessage()
+        {
+            LineHandler handler = new LineHandler();
+            FakeLink link = Open(handler);
+            handler.AddMessage(new MessageItem("start\n", "S", BlockTagsType.BLOCKSTART, -1));
+            handler.AddMessage(new MessageItem("end\n", "S", BlockTagsType.BLOCKEND, -1));
+            handler.AddMessage(new MessageItem("late\n", 50, 1));
+            link.Reply("ok\n");
+            link.Reply("ok\n");
+
+            Assert.True(SpinWait.SpinUntil(() => link.Sent.Count == 4, 3000));
+            Assert.Equal(new[] { "start\n", "end\n", "late\n", "late\n" }, link.Sent);
+        }
+
+        [Fact]
+        public void SpacedSendingDeliversEveryCharacterOnItsEcho()
+        {
+            LineHandler handler = new LineHandler();
+            FakeLink link = Open(handler, true);
+
+            handler.AddMessage(new MessageItem("ABC\n"));
+            for (int i = 0; i < 4 && i < link.Sent.Count; i++)
+            {
+                link.Reply(link.Sent[i]);
+            }
+            Assert.Equal(new[] { "A", "B", "C", "\n" }, link.Sent);
+            Assert.Equal(new[] { "ABC" }, handler.Replies);
+        }
+
+        [Fact]
+        public void UnechoedCharacterIsResent()
+        {
+            LineHandler handler = new LineHandler(echoTimeout: 50);
+            FakeLink link = Open(handler, true);
+
+            handler.AddMessage(new MessageItem("AB\n"));
+            Assert.True(SpinWait.SpinUntil(() => link.Sent.Count >= 2, 3000));
+            handler.CloseComms();
+            Assert.Equal(new[] { "A", "A" }, link.Sent.Take(2));
+        }
+
+        [Fact]
         public void NewerTaggedMessageBlanksQueuedBlocksOfItsTag()
         {
             LineHandler handler = new LineHandler();
@@ -162,8 +230,9 @@ namespace Janus.Tests
             FakeLink link = Open(handler);
 
             handler.AddMessage(new MessageItem("A\n", 50, 2));
-            Assert.True(SpinWait.SpinUntil(() => link.Connects == 2, 3000));
-            Assert.Equal(new[] { "A\n", "A\n", "A\n" }, link.Sent);
+            Assert.True(SpinWait.SpinUntil(() => link.Sent.Count == 4, 3000));
+            Assert.Equal(2, link.Connects);
+            handler.CloseComms();
         }
 
         [Fact]
@@ -190,15 +259,13 @@ namespace Janus.Tests
 
             link.Drop();
             Assert.Equal(1, link.Connects);
-            Assert.True(SpinWait.SpinUntil(() => link.Connects == 2, 3000));
+            Assert.True(SpinWait.SpinUntil(() => link.Sent.Count == 3, 3000));
             Assert.Equal(new[] { MessageHandler.MessageHandler.CONNECTED, MessageHandler.MessageHandler.OPERATIONAL,
                 MessageHandler.MessageHandler.NOT_CONNECTED, MessageHandler.MessageHandler.CREATING_CONNECTION,
                 MessageHandler.MessageHandler.CONNECTED, MessageHandler.MessageHandler.OPERATIONAL }, handler.States);
 
-            handler.AddMessage(new MessageItem("next\n"));
             link.Reply("ok\n");
-            link.Reply("ok\n");
-            Assert.Equal(new[] { "start\n", "end\n", "start\n", "end\n", "next\n" }, link.Sent);
+            Assert.Equal(new[] { "start\n", "end\n", "start\n", "end\n" }, link.Sent);
         }
 
         [Fact]

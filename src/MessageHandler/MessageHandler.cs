@@ -82,8 +82,7 @@ namespace Janus.MessageHandler
         /// </summary>
         char _spacedChar;
         /// <summary>
-        /// Text still to send in spaced mode; each step takes one character and skips the one after
-        /// it.
+        /// Text still to send in spaced mode; each step takes one character.
         /// </summary>
         private string _spacedData;
         private int _spacedTimeout = 0;
@@ -335,9 +334,9 @@ namespace Janus.MessageHandler
 
             _debug.PrintLine("Sending: " + msg.Message);
 
-            // remove everything from retry array if end of block
-            if (_currentMessage != null && (_currentMessage.TagBlock == BlockTagsType.BLOCKEND ||
-                                            _currentMessage.TagBlock == BlockTagsType.SINGLE))
+            // remove everything from retry array if the last message sent ended a block
+            if (_lstRetry.Count > 0 && (_lstRetry.Last().TagBlock == BlockTagsType.BLOCKEND ||
+                                        _lstRetry.Last().TagBlock == BlockTagsType.SINGLE))
             {
                 _lstRetry.Clear();
             }
@@ -357,6 +356,11 @@ namespace Janus.MessageHandler
             if (onConnectStateChanged != null)
             {
                 onConnectStateChanged(connectState, connectState_prev);
+            }
+            // the link has just become operational: send what was queued while it was not
+            if (connectState == OPERATIONAL && connectState_prev != OPERATIONAL && _currentMessage == null)
+            {
+                SendNextMessage();
             }
         }
 
@@ -419,9 +423,7 @@ namespace Janus.MessageHandler
                     _spacedChar = msg.Message.ToString()[0];
                     var dataAsBytes = uTF8Encoding.GetBytes((_spacedChar.ToString()).ToCharArray());
                     _comms.SendData(dataAsBytes);
-                    // Skips index 1: for "ABCD" it sends 'A' now and keeps "CD", so 'B' is never
-                    // sent.
-                    _spacedData = msg.Message.ToString().Length > 2 ? msg.Message.ToString().Substring(2) : "";
+                    _spacedData = msg.Message.ToString().Substring(1);
                     _spacedTimeout = msg.Timeout;
                     _spacedRetry = msg.Retries;
                 }
@@ -527,6 +529,7 @@ namespace Janus.MessageHandler
                 if (_delayBetweenMessagesTimer != null)
                 {
                     _delayBetweenMessagesTimer.Stop();
+                    _delayBetweenMessagesTimer = null;
                 }
             }
         }
@@ -860,14 +863,13 @@ namespace Janus.MessageHandler
             {
                 StopEchoTimer();
                 _echoTimer = new AsyncTimer();
-                // On timeout this runs the heartbeat callback, not a character resend.
-                _echoTimer.Callback = _onSendHeartbeat;
+                _echoTimer.Callback = EchoTimeOut;
                 _echoTimer.CreateTimer(ECHO_CHAR_CONNECTION_TIMEOUT);
             }
         }
 
         // resend current char only? if no response.
-        private void EchoTimeOut()
+        private void EchoTimeOut(AsyncTimer firedBy)
         {
             StartEchoTimer();
             Encoding uTF8Encoding = Encoding.UTF8;
@@ -890,8 +892,7 @@ namespace Janus.MessageHandler
             if (_spacedData != null && _spacedData.Length > 0)
             {
                 _spacedChar = _spacedData[0];
-                // Same two-step as the first character: "CD" sends 'C' and leaves "".
-                _spacedData = _spacedData.Length > 2 ? _spacedData.Substring(2) : ""; // string left over.
+                _spacedData = _spacedData.Substring(1); // string left over.
 
                 // last character? echo not consistent with characters which echo some
                 if (_spacedData == "")
