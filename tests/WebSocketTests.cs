@@ -24,7 +24,9 @@ namespace Janus.Tests
             private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
             private readonly NetworkStream _server;
 
-            public Link(string upgradeAnswer = "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n\r\n")
+            public const string Upgraded = "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n\r\n";
+
+            public Link(string upgradeAnswer = Upgraded)
             {
                 _listener.Start();
                 Client.SocketStatusChange += (socket, status) => Add(status.ToString());
@@ -38,7 +40,7 @@ namespace Janus.Tests
                     request.Append((char)_server.ReadByte());
                 }
                 Request = request.ToString();
-                Send(Encoding.ASCII.GetBytes(upgradeAnswer));
+                Send(Encoding.Latin1.GetBytes(upgradeAnswer));
             }
 
             public List<string> Seen
@@ -79,7 +81,9 @@ namespace Janus.Tests
                 byte[] bytes = new byte[count];
                 for (int read = 0; read < count;)
                 {
-                    read += _server.Read(bytes, read, count - read);
+                    int got = _server.Read(bytes, read, count - read);
+                    Assert.True(got > 0, "the client closed the link");
+                    read += got;
                 }
                 return bytes;
             }
@@ -115,11 +119,25 @@ namespace Janus.Tests
                 Assert.Matches("Sec-WebSocket-Key: [A-Za-z0-9+/]{22}==\r\n", link.Request);
                 Assert.True(link.WaitFor("CONNECTED"));
 
-                link.Client.SendData(Encoding.ASCII.GetBytes("volume 30"));
+                byte[] command = Encoding.ASCII.GetBytes("volume 30");
+                link.Client.SendData(command);
                 Assert.Equal((0x81, "volume 30"), link.ReadFrame());
+                link.Client.SendData(command);
+                Assert.Equal((0x81, "volume 30"), link.ReadFrame());
+                Assert.Equal("volume 30", Encoding.ASCII.GetString(command));
 
                 link.Send(new byte[] { 0x81, 5 }.Concat(Encoding.ASCII.GetBytes("short")).ToArray());
                 Assert.True(link.WaitFor("RX short"));
+            }
+        }
+
+        [Fact]
+        public void FrameSentWithTheUpgradeAnswerIsReceived()
+        {
+            using (Link link = new Link(Link.Upgraded + "\u0081\u0005hello"))
+            {
+                Assert.True(link.WaitFor("RX hello"));
+                Assert.Equal(new[] { "CONNECTED", "RX hello" }, link.Seen);
             }
         }
 
@@ -146,8 +164,8 @@ namespace Janus.Tests
             using (Link link = new Link())
             {
                 Assert.True(link.WaitFor("CONNECTED"));
-                link.Send(0x89, 0x00);
-                Assert.Equal(0x8A, link.ReadFrame().First);
+                link.Send(Masked(0x89, "keep"));
+                Assert.Equal((0x8A, "keep"), link.ReadFrame());
 
                 link.Client.SendPing();
                 Assert.Equal((0x89, "PING"), link.ReadFrame());

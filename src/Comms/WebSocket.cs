@@ -140,6 +140,7 @@ namespace Janus.Comms
             if (pre_negotiated_buffer.Contains("\r\n\r\n"))
             {
                 myDebugger.PrintLine("Upgrade Response: \r\n" + pre_negotiated_buffer);
+                int extra = pre_negotiated_buffer.Length - pre_negotiated_buffer.IndexOf("\r\n\r\n", StringComparison.Ordinal) - 4;
 
                 if (0 == pre_negotiated_buffer.IndexOf("HTTP/1.1 101 Switching Protocols"))
                 {
@@ -152,12 +153,14 @@ namespace Janus.Comms
                     tcpClient.DataTX += TX;
 
                     Raise_SocketStatusChange(this, J_SocketStatus.CONNECTED);
+                    //extra data after the negotiation is the first frames
+                    if (extra > 0)
+                        RX(this, theData.Skip(theData.Length - extra).ToArray());
                 }
                 else
                 {
                     Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
                 }
-                //any extra data after the negotiation is ignored.
                 pre_negotiated_buffer = "";
             }
         }
@@ -228,6 +231,7 @@ namespace Janus.Comms
             }
 
             //mask our data
+            theData = (byte[])theData.Clone(); // a copy: the caller's bytes stay as they are
             for (int i = 0; i < theData.Length; i++)
             {
                 theData[i] = (byte)(theData[i] ^ mask[i % 4]);
@@ -399,6 +403,9 @@ namespace Janus.Comms
                                         }
                                     case 0x09: //Ping
                                         {
+                                            packetData = new byte[packetSize];
+                                            for (int m = 0; m < packetSize; m++)
+                                                packetData[m] = (byte)(RXBuffer[headerSize + m] ^ mask[m % 4]);
                                             byte[] ret = ToWebSocketPacket(packetData);
                                             ret[0] = (byte)0x8A;
                                             tcpClient.SendDataASync(ret);
