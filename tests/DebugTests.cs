@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Janus.Debug;
 using Xunit;
 
@@ -9,8 +11,8 @@ namespace Janus.Tests
         [Fact]
         public void ConsoleCommandSwitchesPrintersByNameOrAll()
         {
-            Manager.CreatePrinter("Tests.Named", null);
-            Manager.CreatePrinter("Tests.Other", null);
+            Printer named = Manager.CreatePrinter("Tests.Named", null);
+            Printer other = Manager.CreatePrinter("Tests.Other", null);
 
             Manager.ConsoleCommand(new[] { "debug", "-name", "Tests.Named", "-on" });
             Assert.True(Manager.PrinterEnabled("Tests.Named"));
@@ -21,17 +23,42 @@ namespace Janus.Tests
 
             Manager.ConsoleCommand(new[] { "debug", "-all", "-on" });
             Assert.True(Manager.PrinterEnabled("Tests.Named") && Manager.PrinterEnabled("Tests.Other"));
-            Manager.CreatePrinter("Tests.Later", null);
+            Printer later = Manager.CreatePrinter("Tests.Later", null);
             Assert.True(Manager.PrinterEnabled("Tests.Later"));
 
             Manager.ConsoleCommand(new[] { "debug", "-all", "-off" });
             Assert.False(Manager.PrinterEnabled("Tests.Named") || Manager.PrinterEnabled("Tests.Other"));
+            GC.KeepAlive(new[] { named, other, later });
+        }
+
+        [Fact]
+        public void PrinterNameStaysOnWhileAPrinterOfItLives()
+        {
+            Printer live = Manager.CreatePrinter(new Owner());
+            Manager.ConsoleCommand(new[] { "debug", "-name", live.Name, "-on" });
+
+            CreateAndDropPrinter();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            Assert.True(Manager.PrinterEnabled(live.Name));
+            GC.KeepAlive(live);
+        }
+
+        private class Owner
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void CreateAndDropPrinter()
+        {
+            Manager.CreatePrinter(new Owner());
         }
 
         [Fact]
         public void UnknownConsoleCommandsChangeNothing()
         {
-            Manager.CreatePrinter("Tests.Unchanged", null);
+            Printer unchanged = Manager.CreatePrinter("Tests.Unchanged", null);
             Manager.ConsoleCommand(new[] { "debug", "-name", "Tests.Unchanged", "-on" });
 
             Manager.ConsoleCommand(null);
@@ -43,6 +70,7 @@ namespace Janus.Tests
 
             Assert.True(Manager.PrinterEnabled("Tests.Unchanged"));
             Manager.ConsoleCommand(new[] { "debug", "-name", "Tests.Unchanged", "-off" });
+            GC.KeepAlive(unchanged);
         }
 
         [Fact]

@@ -21,9 +21,11 @@ namespace Janus.Tests
             Assert.Equal(-42, Janus.Utils.Int.ParseOrNull("-42"));
             Assert.Equal(-9223372036854775808L, Janus.Utils.Long.ParseOrNull("-9223372036854775808"));
             Assert.Null(Janus.Utils.Long.ParseOrNull("9223372036854775808"));
-            Assert.Equal(1, Janus.Utils.Int.ParseOrNull("4294967297"));
-            Assert.Equal((ushort)1, Janus.Utils.UInt16.ParseOrNull("65537"));
-            Assert.Equal((ushort)65535, Janus.Utils.UInt16.ParseOrNull("-1"));
+            Assert.Equal(int.MinValue, Janus.Utils.Int.ParseOrNull("-2147483648"));
+            Assert.Null(Janus.Utils.Int.ParseOrNull("3000000000"));
+            Assert.Equal((ushort)65535, Janus.Utils.UInt16.ParseOrNull("65535"));
+            Assert.Null(Janus.Utils.UInt16.ParseOrNull("70000"));
+            Assert.Null(Janus.Utils.UInt16.ParseOrNull("-1"));
         }
 
         [Fact]

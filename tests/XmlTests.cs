@@ -76,6 +76,7 @@ namespace Janus.Tests
             newElement.SetValue("NewBool", new Element("value", true));
             newElement.SetAttribute("Magic", "Donkey");
             newElement.SetAttribute("Count", "7");
+            newElement.SetAttribute("Shown", "False");
             newElement.SetAttribute("Shown", "True");
             el.GetElement("other").Add(newElement);
 
@@ -89,6 +90,18 @@ namespace Janus.Tests
             Assert.Contains("<NewElement Magic=\"Donkey\" Count=\"7\" Shown=\"True\">", el.ToString());
             Assert.Contains("<NewInt>4</NewInt>", el.ToString());
             Assert.Single(newElement.GetElementList("NewInt"));
+        }
+
+        [Fact]
+        public void NamespacedDocumentIsReadInItsDefaultNamespace()
+        {
+            Element device = Element.Parse(@"<root xmlns=""urn:schemas-upnp-org:device-1-0""><device><serviceList>
+                <service><serviceId>urn:upnp-org:serviceId:AVTransport</serviceId></service>
+                <service><serviceId>urn:upnp-org:serviceId:RenderingControl</serviceId></service>
+                </serviceList></device></root>").GetElement("device");
+
+            Assert.Equal(new[] { "urn:upnp-org:serviceId:AVTransport", "urn:upnp-org:serviceId:RenderingControl" },
+                device.GetElement("serviceList").GetElementList("service").Select(service => service.GetElement("serviceId").GetValueAsString()));
         }
     }
 }

@@ -23,6 +23,7 @@ namespace Janus.Debug
         }
 
         private Dictionary<string, bool> _allPrinters;
+        private Dictionary<string, int> _livePrinters = new Dictionary<string, int> ();
         private Printer _debug;
         private DebugSubsystemMessages _debugSubsystemMessages = DebugSubsystemMessages.ON_FIRST_INSTANCE;
         private bool _enableDebugOnCreation = false;
@@ -160,6 +161,7 @@ namespace Janus.Debug
                         Instance._debug.PrintLine ("Creating Logger - " + nm);
                     Instance._allPrinters.Add (nm, EnableDebugOnCreation);
                 }
+                Instance._livePrinters [nm] = Instance._livePrinters.GetValueOrDefault (nm) + 1;
             }
 
             // Logged outside the lock, so it runs on every call whether or not the name was new.
@@ -170,16 +172,24 @@ namespace Janus.Debug
         }
 
         /// <summary>
-        /// Removes the printer from the management list.
+        /// Removes the printer's name from the management list when no other printer of that name lives.
         /// </summary>
         /// <param name="printer">Printer.</param>
         public static void DestroyPrinter(Printer printer)
         {
             lock (Instance.Lock)
             {
-                // Removing an unknown name is a no-op; other printers sharing the same name lose
-                // their entry too.
-                Instance._allPrinters.Remove (printer.Name);
+                // Removing an unknown name is a no-op.
+                int live = Instance._livePrinters.GetValueOrDefault (printer.Name) - 1;
+                if (live > 0)
+                {
+                    Instance._livePrinters [printer.Name] = live;
+                }
+                else
+                {
+                    Instance._livePrinters.Remove (printer.Name);
+                    Instance._allPrinters.Remove (printer.Name);
+                }
             }
         }
 

@@ -9,10 +9,8 @@ namespace Janus.Utils
         /// if not, returns <c>null</c></returns>
         public static int? ParseOrNull(string value)
         {
-            // Values outside the int range are cast without a check, so they wrap rather than
-            // return null.
             long? l = Long.ParseOrNull(value);
-            return (l != null) ? (int?) l.GetValueOrDefault() : (int?) null;
+            return (l >= int.MinValue && l <= int.MaxValue) ? (int?) l.GetValueOrDefault() : (int?) null;
         }
     }
 }

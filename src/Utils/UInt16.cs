@@ -12,7 +12,7 @@ namespace Janus.Utils
         public static ushort? ParseOrNull(string value)
         {
 			long? rhs = Long.ParseOrNull(value);
-			return rhs == null ? (ushort?)null : (ushort)rhs;
+			return rhs == null || rhs < ushort.MinValue || rhs > ushort.MaxValue ? (ushort?)null : (ushort)rhs;
         }
 	}
 }

@@ -189,7 +189,7 @@ namespace Janus.Xml
 		/// <returns>A list of Element objects.</returns>
 		public List<Element> GetElementList(string name)
 		{
-			return _element.Elements(name).Select(xElement => new Element(xElement)).ToList();
+			return _element.Elements(_element.GetDefaultNamespace() + name).Select(xElement => new Element(xElement)).ToList();
 		}
 		
 		/// <summary>
@@ -399,9 +399,7 @@ namespace Janus.Xml
 				return;
 			}
 			
-			XAttribute xVal = new XAttribute( key, value );
-			
-			_element.Add(xVal);
+			_element.SetAttributeValue( key, value );
 		}
 
 		
