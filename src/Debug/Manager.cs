@@ -172,7 +172,8 @@ namespace Janus.Debug
         }
 
         /// <summary>
-        /// Removes the printer's name from the management list when no other printer of that name lives.
+        /// Removes the printer's name from the management list once no printer of that name
+        /// lives.
         /// </summary>
         /// <param name="printer">Printer.</param>
         public static void DestroyPrinter(Printer printer)
