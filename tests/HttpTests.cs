@@ -46,33 +46,40 @@ namespace Janus.Tests
             Func<TestServer.Request, (string, string)> respond = request =>
             {
                 string authorization;
+                bool withQop = request.Path == "/secure";
                 if (!request.Headers.TryGetValue("Authorization", out authorization) || !authorization.StartsWith("Digest "))
                 {
-                    return ("401 Unauthorized\r\nXWWW-Authenticate: Digest realm=\"switch\",nonce=\"n0nce\",qop=\"auth\"", "");
+                    return ("401 Unauthorized\r\nXWWW-Authenticate: Digest realm=\"switch\", nonce=\"n0nce==\"" + (withQop ? ", qop=\"auth\"" : ""), "");
                 }
                 Dictionary<string, string> fields = authorization.Substring(7).Split(',')
                     .Select(field => field.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1].Trim('"'));
-                string expected = Md5(Md5("user:switch:secret") + ":n0nce:" + fields["nc"] + ":" + fields["cnonce"] + ":auth:" + Md5("GET:" + request.Path));
+                string ha1 = Md5("user:switch:secret");
+                string ha2 = Md5("GET:" + request.Path);
+                string expected = withQop ? Md5(ha1 + ":n0nce==:" + fields["nc"] + ":" + fields["cnonce"] + ":auth:" + ha2) : Md5(ha1 + ":n0nce==:" + ha2);
                 return fields["username"] == "user" && fields["response"] == expected ? ("200 OK", "welcome") : ("403 Forbidden", "");
             };
             using (TestServer server = new TestServer(respond))
             {
                 Assert.Equal("welcome", Client("user", "secret").GetRequest(server.Url + "/secure", null));
-                Assert.Equal(2, server.Requests.Count);
+                Assert.Equal("welcome", Client("user", "secret").GetRequest(server.Url + "/older", null));
+                Assert.Equal(4, server.Requests.Count);
             }
         }
 
         [Fact]
         public void GetRequestSendsTheSessionCookieBack()
         {
-            using (TestServer server = new TestServer(request => ("200 OK\r\nSet-Cookie: session_id=abc123; Path=/", "ok")))
+            using (TestServer server = new TestServer(request => ("200 OK\r\nSet-Cookie: " + (request.Path == "/login" ? "session_id=abc123; Path=/" : "lang=en"), "ok")))
             {
                 HTTPClient client = Client();
-                client.GetRequest(server.Url + "/login", null);
-                client.GetRequest(server.Url + "/status", null);
+                Dictionary<string, string> headers = new Dictionary<string, string>();
+                client.GetRequest(server.Url + "/login", headers);
+                client.GetRequest(server.Url + "/status", headers);
+                client.GetRequest(server.Url + "/status", headers);
 
                 Assert.False(server.Requests[0].Headers.ContainsKey("Cookie"));
-                Assert.Equal("session_id=abc123", server.Requests[1].Headers["Cookie"]);
+                Assert.Equal("session_id=abc123", server.Requests[2].Headers["Cookie"]);
+                Assert.Empty(headers);
             }
         }
 

@@ -17,7 +17,7 @@ namespace Janus.Comms
 			
 			try
 			{
-				HttpClient client = new HttpClient();
+				using HttpClient client = new HttpClient();
 				
 
 				if (Username != null && Password != null
@@ -100,7 +100,7 @@ namespace Janus.Comms
 			try
 			{
 				HttpClientRequest request = new HttpClientRequest();
-				HttpClient client = new HttpClient();
+				using HttpClient client = new HttpClient();
 				
 				UrlParser uriPath = new UrlParser( url );
 
@@ -136,8 +136,6 @@ namespace Janus.Comms
 				{
 					dataResult = res.Code.ToString();
 				}
-
-				client.Dispose();
 			}
 			catch (HttpException e)
 			{

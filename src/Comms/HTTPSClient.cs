@@ -122,11 +122,13 @@ namespace Janus.Comms
 
             String cnonce = this.GenerateRandomNonce();
             String nc = "00000001";
-            byte[] response = md5Hash.ComputeHash(Encoding.UTF8.GetBytes(this.GetHexString(ha1) + ":" + nonce + ":" + nc + ":" + cnonce + ":" + qop + ":" + this.GetHexString(ha2)));
+            // a challenge without qop takes the older form, without nc, cnonce and qop
+            String qopPart = (null == qop) ? "" : nc + ":" + cnonce + ":" + qop + ":";
+            byte[] response = md5Hash.ComputeHash(Encoding.UTF8.GetBytes(this.GetHexString(ha1) + ":" + nonce + ":" + qopPart + this.GetHexString(ha2)));
             String responseAsHexString = this.GetHexString(response);
 
             Dictionary<String, String> headers = new Dictionary<String, String>();
-            headers["Authorization"] = "Digest username=\"" + this.Username + "\",realm=\"" + realm + "\",nonce=\"" + nonce + "\",uri=\"" + absPath + "\",qop=\"" + qop + "\",nc=" + nc + ",cnonce=\"" + cnonce + "\",response=\"" + responseAsHexString + "\"";
+            headers["Authorization"] = "Digest username=\"" + this.Username + "\",realm=\"" + realm + "\",nonce=\"" + nonce + "\",uri=\"" + absPath + "\"" + ((null == qop) ? "" : ",qop=\"" + qop + "\",nc=" + nc + ",cnonce=\"" + cnonce + "\"") + ",response=\"" + responseAsHexString + "\"";
             headers["Xsess"] = "y";
             return headers;
         }
@@ -183,7 +185,8 @@ namespace Janus.Comms
         /// <returns>String containing the received data</returns>
         public String GetRequest(String url, Dictionary<String, String> headers, out Dictionary<String, String> respHeaders)
         {
-            if (null == headers) headers = new Dictionary<String, String>();
+            // a copy, so the caller's dictionary is left as it was
+            headers = (null == headers) ? new Dictionary<String, String>() : new Dictionary<String, String>(headers);
             if (null != this.SessionId)
             {
                 // send session id if have one
@@ -217,8 +220,8 @@ namespace Janus.Comms
                         wwwAuthenticate = respHeaders["WWW-Authenticate"];
                     }
                     wwwAuthenticate = wwwAuthenticate.Replace("Digest ", "");
-                    Dictionary<String, String> equations = wwwAuthenticate.Split(',').Select(value => value.Split('=')).ToDictionary(pair => pair[0], pair => pair[1].Replace("\"", ""));
-                    Dictionary<String, String> digestHeaders = this.GenerateDigestHeaders(url, equations["realm"], equations["nonce"], equations["qop"]);
+                    Dictionary<String, String> equations = wwwAuthenticate.Split(',').Select(value => value.Split('=', 2)).ToDictionary(pair => pair[0].Trim(), pair => pair[1].Replace("\"", ""));
+                    Dictionary<String, String> digestHeaders = this.GenerateDigestHeaders(url, equations["realm"], equations["nonce"], equations.GetValueOrDefault("qop"));
                     return this.GetRequest(url, digestHeaders, out respHeaders);
                 }
                 else if (respHeaders.ContainsKey("Set-Cookie"))
@@ -226,8 +229,11 @@ namespace Janus.Comms
                     // handle session cookie (set or re-set)
                     String cookie = respHeaders["Set-Cookie"];
                     Dictionary<String, String> cookieVals = cookie.Split(';').Select(value => value.Split('=')).ToDictionary(pair => pair[0], pair => pair.Length>1 ? pair[1].Replace(" ", "") : "");
-                    this.SessionId = cookieVals["session_id"];
-                    myDebugger.PrintLine("Session cookie set");
+                    if (cookieVals.ContainsKey("session_id"))
+                    {
+                        this.SessionId = cookieVals["session_id"];
+                        myDebugger.PrintLine("Session cookie set");
+                    }
                 }
             }
 
@@ -272,7 +278,7 @@ namespace Janus.Comms
         {
             String url = System.Text.Encoding.ASCII.GetString(data, 0, data.Length);
             String str = this.GetRequest(url, null);
-            if (null != str && str.Length > 0)
+            if (null != str && str.Length > 0 && null != this.onReceivedFromNetwork)
             {
                 this.onReceivedFromNetwork(System.Text.Encoding.ASCII.GetBytes(str));
             }
@@ -287,14 +293,14 @@ namespace Janus.Comms
                 {
                     case "POST":
                         String str1 = this.PostRequest(msg.Url, msg.Data, msg.Headers);
-                        if (null != str1 && str1.Length > 0)
+                        if (null != str1 && str1.Length > 0 && null != this.onReceivedFromNetwork)
                         {
                             this.onReceivedFromNetwork(System.Text.Encoding.ASCII.GetBytes(str1));
                         }
                         break;
                     case "GET":
                         String str = this.GetRequest(msg.Url, msg.Headers);
-                        if (null != str && str.Length > 0)
+                        if (null != str && str.Length > 0 && null != this.onReceivedFromNetwork)
                         {
                             this.onReceivedFromNetwork(System.Text.Encoding.ASCII.GetBytes(str));
                         }
@@ -341,7 +347,7 @@ namespace Janus.Comms
 
             try
             {
-                HttpsClient httpsClient = new HttpsClient();
+                using HttpsClient httpsClient = new HttpsClient();
 
                 httpsClient.HostVerification = false;
                 httpsClient.PeerVerification = false;
@@ -401,7 +407,7 @@ namespace Janus.Comms
             try
             {
                 HttpsClientRequest req = new HttpsClientRequest();
-                HttpsClient client = new HttpsClient();
+                using HttpsClient client = new HttpsClient();
                 UrlParser url_parser = new UrlParser(url);
 
                 if (null != headers)

@@ -60,15 +60,18 @@ namespace Janus.Comms
         private void dataReceived(string rx)
         {
             byte[] bytes;
-            if (null != _DataRX)
+            // each event is read once, so a handler removed meanwhile can't leave it null
+            J_SerialPortRXEventHandler dataRX = _DataRX;
+            ReceivedFromNetworkEventHandler receivedFromNetwork = onReceivedFromNetwork;
+            if (null != dataRX)
             {
                 bytes = System.Text.Encoding.Default.GetBytes(rx.ToString());
-                _DataRX(this, bytes);
+                dataRX(this, bytes);
             }
-            if (null != onReceivedFromNetwork)
+            if (null != receivedFromNetwork)
             {
 				bytes = System.Text.Encoding.Default.GetBytes(rx.ToString());
-                onReceivedFromNetwork(bytes);
+                receivedFromNetwork(bytes);
             }
         }
 
