@@ -105,6 +105,9 @@ namespace Janus.Tests
 
             host.Driver.SetSerialRx("SW in3 out2\r\n");
             Assert.Equal("Video 2 3", host.Calls.Last());
+
+            host.Driver.SetSerialRx("OK\r\nSW in4 out2\r\n");
+            Assert.Equal("Video 2 4", host.Calls.Last());
         }
 
         [Fact]
@@ -115,14 +118,21 @@ namespace Janus.Tests
             host.Driver.SetVolume(1, 50);
             Assert.Equal("\u0005UUW\u0003\u0005\u0000\u0007hello\r\n", host.Sent);
 
-            host.Driver.SetSerialRx("\u0005UUW\u0003\u0001\u0000");
+            host.Driver.SetSerialRx("\u0005UUW\u0003");
+            Assert.Equal("\u0005UUW\u0003\u0005\u0000\u0007hello\r\n", host.Sent);
+            host.Driver.SetSerialRx("\u0001\u0000");
             Assert.Equal("SET VOLGAIN_DATA audioout1 -30\r\n", host.Sent);
 
             host.Driver.SetSerialRx("\u0005UUW\u0003\u0002hiVOLGAIN_DATA audioout1 -30\r\n");
             Assert.Equal(new[] { "Out 3 hi", "Volume 1 50" }, host.Calls.Skip(host.Calls.Count - 2));
 
-            host.Driver.SetSerialRx("\u0005UUW\u0013\u0003abc");
-            Assert.Equal("In 3 abc", host.Calls.Last());
+            host.Driver.SetSerialRx("SW in5 out2\r\n\u0005UUW\u0013\u0003abc");
+            Assert.Equal(new[] { "In 3 abc", "Video 2 5" }, host.Calls.Skip(host.Calls.Count - 2));
+
+            host.Driver.rs232Routing(4, "abc", 5, 0);
+            host.Driver.SetVolume(2, 60);
+            host.Driver.SetSerialRx("SW in4 out2\r\n\u0005UUW\u0004\u0001\u0000");
+            Assert.Equal(new[] { "Video 2 4", "TX SET VOLGAIN_DATA audioout2 -20\r\n" }, host.Calls.Skip(host.Calls.Count - 2));
 
             host.Driver.OnSerialRoutingReceived(19, new string('x', 600));
             Assert.Equal(new[] { 256, 256, 88 }, host.Calls.Skip(host.Calls.Count - 3).Select(c => c.Length - "In 3 ".Length));

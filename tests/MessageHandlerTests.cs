@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Janus.Comms;
 using Janus.MessageHandler;
 using Xunit;
@@ -118,6 +119,25 @@ namespace Janus.Tests
             link.Reply("A\n");
             Assert.Equal(new[] { "done A" }, handler.Replies);
             Assert.Equal(new[] { "A\n", "B\n" }, link.Sent);
+        }
+
+        [Fact]
+        public void PlainHandlerTakesAnyReplyAsTheAnswer()
+        {
+            MessageHandler.MessageHandler handler = new MessageHandler.MessageHandler();
+            List<int> states = new List<int>();
+            handler.onConnectStateChanged += (newState, oldState) => { lock (states) states.Add(newState); };
+            FakeLink link = new FakeLink();
+            handler.Initialize(link);
+            handler.OpenComms();
+
+            handler.AddMessage(new MessageItem("A\n", 100, 0));
+            handler.AddMessage(new MessageItem("B\n", 100, 0));
+            Assert.True(Task.Run(() => link.Reply("ok")).Wait(3000));
+            Assert.Equal(new[] { "A\n", "B\n" }, link.Sent);
+            link.Reply("ok");
+            Thread.Sleep(300);
+            lock (states) Assert.DoesNotContain(MessageHandler.MessageHandler.NOT_CONNECTED, states);
         }
 
         [Fact]
@@ -260,7 +280,7 @@ namespace Janus.Tests
             link.Drop();
             Assert.Equal(1, link.Connects);
             Assert.True(SpinWait.SpinUntil(() => link.Sent.Count == 3, 3000));
-            Assert.Equal(new[] { MessageHandler.MessageHandler.CONNECTED, MessageHandler.MessageHandler.OPERATIONAL,
+            Assert.Equal(new[] { MessageHandler.MessageHandler.CREATING_CONNECTION, MessageHandler.MessageHandler.CONNECTED, MessageHandler.MessageHandler.OPERATIONAL,
                 MessageHandler.MessageHandler.NOT_CONNECTED, MessageHandler.MessageHandler.CREATING_CONNECTION,
                 MessageHandler.MessageHandler.CONNECTED, MessageHandler.MessageHandler.OPERATIONAL }, handler.States);
 

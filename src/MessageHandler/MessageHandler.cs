@@ -144,7 +144,7 @@ namespace Janus.MessageHandler
             _commsOpen = true;
             if (_connectState == NOT_CONNECTED)
             {
-                _comms.Connect();
+                Connect();
             }
         }
 
@@ -270,12 +270,18 @@ namespace Janus.MessageHandler
 
         /// <summary>
         /// Return the unconsumed input or null to stop. more means another message is still in the
-        /// buffer, async means the reply was not an answer to the last send.
+        /// buffer, async means the reply was not an answer to the last send. By default any input
+        /// is taken whole as the answer to the last send.
         /// </summary>
         protected virtual string OnHandleInput(string inputBuffer, MessageItem lastSent, out bool more, out bool async)
         {
             more = false;
             async = false;
+            if (inputBuffer.Length == 0)
+            {
+                return null;
+            }
+            NetworkResponseReceived();
             return "";
         }
 
@@ -416,7 +422,7 @@ namespace Janus.MessageHandler
                 }
                 else
                 {
-                    StartQueueTimer(msg.Timeout, msg.Retries);
+                    if (!msg.InhibitTimer) StartQueueTimer(msg.Timeout, msg.Retries);
                     StartEchoTimer();
                     // Only the first character goes out now; the rest follow one per echo. An
                     // empty string throws here.

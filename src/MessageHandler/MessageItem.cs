@@ -33,6 +33,7 @@ namespace Janus.MessageHandler
        
         public MessageItem()
 		{
+            _debug = Janus.Debug.Manager.CreatePrinter(this);
 		}
 
 		//private constructor

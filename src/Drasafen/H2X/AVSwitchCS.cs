@@ -174,11 +174,13 @@ namespace Drasafen.H2X
 
                 if (inputSerial)
                 {
-                    SerialRoutingInputDelegate((ushort)num, block);
+                    if (SerialRoutingInputDelegate != null)
+                        SerialRoutingInputDelegate((ushort)num, block);
                 }
                 else
                 {
-                    SerialRoutingOutputDelegate((ushort)num, block);
+                    if (SerialRoutingOutputDelegate != null)
+                        SerialRoutingOutputDelegate((ushort)num, block);
                 }
 
             }
@@ -186,18 +188,20 @@ namespace Drasafen.H2X
             // The remainder is always sent, even when empty.
             if (inputSerial)
             {
-                SerialRoutingInputDelegate((ushort)num, data);
+                if (SerialRoutingInputDelegate != null)
+                    SerialRoutingInputDelegate((ushort)num, data);
             }
             else
             {
-                SerialRoutingOutputDelegate((ushort)num, data);
+                if (SerialRoutingOutputDelegate != null)
+                    SerialRoutingOutputDelegate((ushort)num, data);
             }
         }
 
 
         /// <summary>
-        /// The command word is the text before the first space, so a reply with no space makes
-        /// Substring throw.
+        /// The command word is the text before the first space, or the whole reply when it has no
+        /// space.
         /// </summary>
         internal void OnCompleteMessageReceived(string resp)
         {
@@ -205,7 +209,7 @@ namespace Drasafen.H2X
 
         
 
-			string command = resp.Substring(0, resp.IndexOf(' '));
+			string command = resp.Split(' ')[0];
 
             int numberOne;
             int numberTwo;
@@ -420,7 +424,12 @@ namespace Drasafen.H2X
             sizeAndCommand[5] = (byte)baud;
             sizeAndCommand[6] = (byte)parity;
             // Length counts the message plus the trailing CR LF; e.g. a 10-character message gives
-            // 12. A message over 253 characters wraps this byte.
+            // 12. A message over 253 characters does not fit this byte, so it is not sent.
+            if (rs232Msg.Length > 253)
+            {
+                _debug.PrintLine("DrasaFen_H2x::rs232Routing: message too long - " + rs232Msg.Length);
+                return;
+            }
             sizeAndCommand[7] = (byte)(rs232Msg.Length + 2);
 
             var packetStart = sizeAndCommand;
@@ -970,7 +979,8 @@ namespace Drasafen.H2X
             // The third argument, 32000, is handed to TCPSocketClient.Initialise as given.
             tcpConn.Initialise(Ip_Address, Port, 32000);
             // Replaces the handler built in the constructor, so commands queued before connecting
-            // go to the old handler.
+            // go to the old handler; a handler from an earlier connection is closed first.
+            _msgHandlerNew.CloseComms();
             _msgHandlerNew = new DrasafenMsgHandler(this);
             // Subscribe before OpenComms so the first state change is not missed.
             _msgHandlerNew.onConnectStateChanged += ConnectionStateChanged;
@@ -990,6 +1000,7 @@ namespace Drasafen.H2X
             _serialPort.SerialTxDelegate = serialOut;
             _debug.PrintLine("Serial connection created");
 
+            _msgHandlerNew.CloseComms();
             _msgHandlerNew = new DrasafenMsgHandler(this);
             _msgHandlerNew.onConnectStateChanged += ConnectionStateChanged;
             _msgHandlerNew.Initialize(_serialPort);

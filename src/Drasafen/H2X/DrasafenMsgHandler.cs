@@ -61,7 +61,7 @@ namespace Drasafen.H2X
 								// find the start of the message in the inpBuffer
 								int strPos = inpBuf.IndexOf ("\u0005UUW", StringComparison.Ordinal);
 
-								inpBuf = inpBuf.Substring (strPos + 6 + len);
+								inpBuf = inpBuf.Remove (strPos, 6 + len);	// what came before the message stays
 
 								_parent.OnSerialRoutingReceived (port, msg);
 								pass = true;
@@ -123,7 +123,7 @@ namespace Drasafen.H2X
 						pass = true;
 						NetworkResponseReceived();  // reset timeout
 						int thisMsg=inputBuffer.IndexOf ("\u0005UUW", StringComparison.Ordinal);
-						inputBuffer = inputBuffer.Substring (thisMsg + 7);
+						inputBuffer = inputBuffer.Remove (thisMsg, 7);	// what came before the ack stays
 					}
 				} else {
 					_debug.PrintLine ("OnHandleInput last is NOT serial ");
@@ -180,13 +180,15 @@ namespace Drasafen.H2X
 			int outPort=-1;
 			int serVal=-1;
 			// serial ack looks like this "\u0005UUW\u0005\u0000" this means back at 0
-			if(curMessage.Contains("\u0005UUW"))
+			// read from the start of the ack, once all of it has come
+			int start = curMessage.IndexOf ("\u0005UUW", StringComparison.Ordinal);
+			if(start > -1 && curMessage.Length > start + 6)
 			{
 				
-				outPort = StringCharToInt (curMessage.Substring (4, 1)); // should = lastPort
+				outPort = StringCharToInt (curMessage.Substring (start + 4, 1)); // should = lastPort
 
 				if (outPort == lastPort) {
-					serVal = StringCharToInt (curMessage.Substring (6, 1));
+					serVal = StringCharToInt (curMessage.Substring (start + 6, 1));
 					if (serVal == 0) {
 						ack = true;
 					}
