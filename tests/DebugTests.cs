@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Janus.Debug;
@@ -78,6 +79,7 @@ namespace Janus.Tests
         {
             Assert.Throws<PrinterNameException>(() => Manager.CreatePrinter("Tests.Bad Name", null));
             Assert.Throws<PrinterNameException>(() => Manager.CreatePrinter("Tests.Good", "an id"));
+            Assert.Equal("System.Collections.Generic.List`1[System.Int32]", Manager.CreatePrinter(new List<int>()).Name);
         }
 
         [Fact]

@@ -28,6 +28,7 @@ namespace Janus.Tests
             timer.Callback = from => Interlocked.Increment(ref fired);
 
             timer.CreateTimerWithRepeat(10, 10);
+            timer.CreateTimerWithRepeat(10, 10);
             Assert.True(SpinWait.SpinUntil(() => fired >= 3, 2000));
             timer.Stop();
             Thread.Sleep(50);

@@ -38,6 +38,12 @@ namespace Janus.Tests
 
                 discoverer.StopDiscovery();
                 Assert.False(discoverer.DiscoveryOn);
+
+                discoverer.StartDiscovery();
+                Assert.True(SpinWait.SpinUntil(() => found.Count > 1, 5000));
+                Thread.Sleep(300);
+                Assert.Equal(2, found.Count);
+                discoverer.StopDiscovery();
             }
             finally
             {

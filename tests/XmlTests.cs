@@ -64,6 +64,8 @@ namespace Janus.Tests
             Assert.Null(missing.GetValueAsBoolean());
             Assert.Null(missing.GetAttribute("id"));
             Assert.True(missing.GetElement("deeper").IsNull());
+            Assert.Empty(missing.GetElementList("sensor"));
+            Assert.Empty(missing.GetElementList());
             Assert.Null(Element.Parse(Xml).GetElement("other.key").GetValueAsInt());
         }
 

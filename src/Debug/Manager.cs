@@ -65,8 +65,7 @@ namespace Janus.Debug
         }
 
         /// <summary>
-        /// Lazily creates the single instance on first access; the null check is not under a lock,
-        /// so two threads arriving first could each build one.
+        /// The single instance, made with the class, so threads arriving first all see the same one.
         /// </summary>
         private static Manager Instance
         {
@@ -129,7 +128,9 @@ namespace Janus.Debug
         /// </summary>
         public static Printer CreatePrinter(object caller, string identifier)
         {
-            return CreatePrinter (caller.GetType ().FullName, identifier);
+            // ToString gives FullName, but for a generic type without the assembly names and their
+            // spaces
+            return CreatePrinter (caller.GetType ().ToString (), identifier);
         }
 
         /// <summary>
@@ -295,6 +296,6 @@ namespace Janus.Debug
             return CreatePrinter (subsystem, null);
         }
 
-        private static Manager _instance = null;
+        private static Manager _instance = new Manager();
     }
 }

@@ -29,12 +29,13 @@ namespace Janus.Discovery
         protected void RaiseDiscovery(T found)
         {
             myDebugger.PrintLine("RaiseDiscovery");
-            // Read without the lock used by add and remove, so a handler added or removed at the
-            // same time may be missed or still run.
-            if (null != _DeviceDiscovered)
+            // Read once without the lock used by add and remove, so a handler added or removed at
+            // the same time may be missed or still run, but the call never finds it null.
+            DiscoveredEventHandler discovered = _DeviceDiscovered;
+            if (null != discovered)
             {
                 myDebugger.PrintLine("RaiseDiscovery1");
-                _DeviceDiscovered(this, found);
+                discovered(this, found);
             }
         }
 

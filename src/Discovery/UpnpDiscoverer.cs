@@ -32,7 +32,7 @@ namespace Janus.Discovery
 
 		public override void StartDiscovery ()
 		{
-			StartDiscovery ("");
+			StartDiscovery ("ssdp:all");
 		}
 
 		public void StartDiscovery ( string serviceType )
@@ -41,6 +41,9 @@ namespace Janus.Discovery
 
 			_serviceType = serviceType;
 
+			// handlers from an earlier start are taken off first, so each is added once
+			udp.DataRX -= new Socket.J_SocketRXEventHandler (DataReceive);
+			udp.SocketStatusChange -= new Socket.J_SocketStatusChangeEventHandler (OnConnectionChange);
 			udp.DataRX += new Socket.J_SocketRXEventHandler (DataReceive);
 			udp.SocketStatusChange += new Socket.J_SocketStatusChangeEventHandler (OnConnectionChange);
 

@@ -74,13 +74,15 @@ namespace Janus.Timer
 			if (null != Callback)
 				Callback( this );
 			else
-				timer.Dispose ();
+				Stop ();
 		}
 		
 		private void TimerCreation(int time, int repeat)
 		{
 			if (null == Callback)
 				throw new Exception("Callback is null. Can not start a timer with a null value in Callback.");
+
+			Stop ();	// a timer made before is not left running
 
 			_StartDelay = time;
 			_Repeat = repeat;

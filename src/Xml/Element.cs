@@ -189,6 +189,11 @@ namespace Janus.Xml
 		/// <returns>A list of Element objects.</returns>
 		public List<Element> GetElementList(string name)
 		{
+			if(IsNull())
+			{
+				return new List<Element>();
+			}
+
 			return _element.Elements(_element.GetDefaultNamespace() + name).Select(xElement => new Element(xElement)).ToList();
 		}
 		
@@ -198,6 +203,11 @@ namespace Janus.Xml
 		/// <returns>A list of Element objects.</returns>
 		public List<Element> GetElementList()
 		{
+			if(IsNull())
+			{
+				return new List<Element>();
+			}
+
 			return _element.Elements().Select(xElement => new Element(xElement)).ToList();
 		}
 

@@ -1,7 +1,8 @@
 // Stand-in for a UPnP device (a device, not rebuilt): answers each M-SEARCH datagram on
-// 127.0.0.1:1900 with "HTTP/1.1 200 OK" and the LOCATION of its description, which it serves at
-// http://127.0.0.1:HTTPPORT/description.xml.
+// 127.0.0.1:1900 whose ST is ssdp:all, upnp:rootdevice or its device type with "HTTP/1.1 200 OK"
+// and the LOCATION of its description, which it serves at http://127.0.0.1:HTTPPORT/description.xml.
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -11,12 +12,14 @@ namespace Devices
 {
     public class Upnp
     {
+        private const string DeviceType = "urn:schemas-upnp-org:device:MediaRenderer:1";
+
         private const string Description =
             "<?xml version=\"1.0\"?>\r\n" +
             "<root xmlns=\"urn:schemas-upnp-org:device-1-0\">\r\n" +
             "  <specVersion><major>1</major><minor>0</minor></specVersion>\r\n" +
             "  <device>\r\n" +
-            "    <deviceType>urn:schemas-upnp-org:device:MediaRenderer:1</deviceType>\r\n" +
+            "    <deviceType>" + DeviceType + "</deviceType>\r\n" +
             "    <friendlyName>Stand-in renderer</friendlyName>\r\n" +
             "    <manufacturer>Stand-in maker</manufacturer>\r\n" +
             "    <manufacturerURL>http://127.0.0.1/</manufacturerURL>\r\n" +
@@ -67,7 +70,9 @@ namespace Devices
                 {
                     IPEndPoint from = null;
                     string search = Encoding.ASCII.GetString(_ssdp.Receive(ref from));
-                    if (search.StartsWith("M-SEARCH"))
+                    string target = search.Split("\r\n").Where(line => line.StartsWith("ST:", StringComparison.OrdinalIgnoreCase))
+                        .Select(line => line.Substring(3).Trim()).FirstOrDefault();
+                    if (search.StartsWith("M-SEARCH") && (target == "ssdp:all" || target == "upnp:rootdevice" || target == DeviceType))
                     {
                         Console.WriteLine("upnp: M-SEARCH from " + from);
                         byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\n" +
