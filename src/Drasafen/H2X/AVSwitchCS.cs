@@ -23,7 +23,7 @@ namespace Drasafen.H2X
         /// </summary>
         private const int RS232BlockSize = 256;
         private Janus.Debug.Printer _debug;
-        private DrasafenMsgHandler _msgHandlerNew;
+        private DrasafenMsgHandler _msgHandler;
         private J_SerialPort _serialPort;
         private enumModel _model;
 
@@ -65,7 +65,7 @@ namespace Drasafen.H2X
         public AVSwitchCS()
         {
             _debug = Janus.Debug.Manager.CreatePrinter(this);
-            _msgHandlerNew = new DrasafenMsgHandler(this);
+            _msgHandler = new DrasafenMsgHandler(this);
         }
 
         /// <summary>
@@ -124,8 +124,8 @@ namespace Drasafen.H2X
 
         private void ConnectionStateChanged(int newState, int oldState)
         {
-            // Only 32767 counts as connected; every other value is treated as disconnected.
-            if (newState == 32767)
+            // Only OPERATIONAL counts as connected; every other value is treated as disconnected.
+            if (newState == DrasafenMsgHandler.OPERATIONAL)
             {
                 _debug.PrintLine("CONNECTED");
                 // True when the state is unknown or was false, so a repeated connect does not send
@@ -396,7 +396,7 @@ namespace Drasafen.H2X
             }
         }
 
-        #region SetMuthods
+        #region SetMethods
 
 
         /// <summary>
@@ -432,20 +432,19 @@ namespace Drasafen.H2X
             }
             sizeAndCommand[7] = (byte)(rs232Msg.Length + 2);
 
-            var packetStart = sizeAndCommand;
             // Characters outside ASCII are encoded as '?'.
             var msgBytes = System.Text.Encoding.ASCII.GetBytes(rs232Msg);
-            var endOfACK = new byte[] { 0x0D, 0x0A };
+            var endOfPacket = new byte[] { 0x0D, 0x0A };
 
 
 
-            var packet = new byte[packetStart.Length + msgBytes.Length + endOfACK.Length];
-            Buffer.BlockCopy(packetStart, 0, packet, 0, packetStart.Length);
-            Buffer.BlockCopy(msgBytes, 0, packet, packetStart.Length, msgBytes.Length);
-            Buffer.BlockCopy(endOfACK, 0, packet, packetStart.Length + msgBytes.Length, endOfACK.Length);
+            var packet = new byte[sizeAndCommand.Length + msgBytes.Length + endOfPacket.Length];
+            Buffer.BlockCopy(sizeAndCommand, 0, packet, 0, sizeAndCommand.Length);
+            Buffer.BlockCopy(msgBytes, 0, packet, sizeAndCommand.Length, msgBytes.Length);
+            Buffer.BlockCopy(endOfPacket, 0, packet, sizeAndCommand.Length + msgBytes.Length, endOfPacket.Length);
 
 
-            _msgHandlerNew.AddMessage(new MessageItem(packet, "SerialRouting " + rs232Msg + "_" + port, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(packet, "SerialRouting " + rs232Msg + "_" + port, 10000, 0));
 
 
         }
@@ -500,7 +499,7 @@ namespace Drasafen.H2X
             }
 
             // Feedback is given at once without waiting for the switcher's reply.
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::SetVideoOutputToInput: queued - tag=" + tag + " : cmd=" + strOut);
 
             var handler = VideoOutputToInputDelegate;
@@ -577,7 +576,7 @@ namespace Drasafen.H2X
             // e.g. input 23, output 4 on H2X gives "SET AUDIOSW spdif3 audioout4".
             cmd = cmdStart + lhsCmdPart + " " + rhsCmdPart + "\r\n";
             //   send it
-            _msgHandlerNew.AddMessage(new MessageItem(cmd, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(cmd, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::SetAudioOutputToInput: queued - tag=" + tag + " : cmd=" + cmd);
 
             //do any fb now and hope for the best
@@ -604,7 +603,6 @@ namespace Drasafen.H2X
             string cmdStart = "SET CEC_PWR ";
 
             string tag = "POWER_OUT" + output + "_" + Type;
-            string cmd = string.Empty;
             string powerPart = string.Empty;
 
             // Types other than 1 and 2 leave no prefix, giving a port named "outN".
@@ -627,7 +625,7 @@ namespace Drasafen.H2X
             strOut = (power == 0) ? strOut + "off" : strOut + "on";
             strOut = strOut + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::SetCECPower: queued - tag=" + tag + " : cmd=" + strOut);
 
             // Any Type other than 1 sends feedback to the HDBT delegate.
@@ -652,7 +650,6 @@ namespace Drasafen.H2X
             string cmdStart = "SET MUTE_M ";
 
             string tag = "MUTE_M_" + output;
-            string cmd = string.Empty;
             string thePart = string.Empty;
 
             if (output == 0)
@@ -666,7 +663,7 @@ namespace Drasafen.H2X
             strOut = (value == 0) ? strOut + "cut" : strOut + "ramp";
             strOut = strOut + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::SetMute_M: queued - tag=" + tag + " : cmd=" + strOut);
 
             if (output != 0 && null != MuteMAudioDelegate)
@@ -688,7 +685,6 @@ namespace Drasafen.H2X
             string cmdStart = "SET VOLGAIN_FIX ";
 
             string tag = "VOLGAIN_FIX_" + output;
-            string cmd = string.Empty;
             string thePart = string.Empty;
 
             if (output == 0)
@@ -700,7 +696,7 @@ namespace Drasafen.H2X
             strOut = (value == 0) ? strOut + "off" : strOut + "on";
             strOut = strOut + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::SetVolumeFix: queued - tag=" + tag + " : cmd=" + strOut);
 
             if (output != 0 && null != (VolumeFixDelegate))
@@ -728,14 +724,13 @@ namespace Drasafen.H2X
             string cmdStart = "SET VOLGAIN_DATA ";
 
             string tag = "VOL_" + output;
-            string cmd = string.Empty;
             string thePart = "all";
 
             if (output != 0) thePart = "audioout" + output;
 
             string strOut = cmdStart + thePart + " " + (value - 80) + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::SetVolume: queued - tag=" + tag + " : cmd=" + strOut);
 
             var handler = VolumeDelegate;
@@ -757,7 +752,6 @@ namespace Drasafen.H2X
 
             string cmdStart = "SET MUTE ";
             string tag = "MUTE_" + output + "_" + Type;
-            string cmd = string.Empty;
             string thePart = string.Empty;
 
             if (output == 0) thePart = "all";
@@ -767,7 +761,7 @@ namespace Drasafen.H2X
             strOut = (value == 0) ? strOut + "off" : strOut + "on";
             strOut = strOut + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::SetMute: queued - tag=" + tag + " : cmd=" + strOut);
 
             var handler = (Type == 1) ? MuteSFDIFDelegate : MuteAudioDelegate;
@@ -790,7 +784,6 @@ namespace Drasafen.H2X
             string cmdStart = "SET EQ_FN ";
 
             string tag = "EQ_" + output;
-            string cmd = string.Empty;
             string thePart = "all";
 
             if (output != 0) thePart = "audioout" + output;
@@ -801,7 +794,7 @@ namespace Drasafen.H2X
             strOut = (value == 1) ? strOut + "on" : strOut + "off";
             strOut = strOut + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::EnableEQ: queued - tag=" + tag + " : cmd=" + strOut);
 
             var handler = EQDelegate;
@@ -829,12 +822,11 @@ namespace Drasafen.H2X
             string cmdStart = "SAVE PRESET ";
 
             string tag = "SAVE_PRESET" + value;
-            string cmd = string.Empty;
 
 
             string strOut = cmdStart + value + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::SetPreset: queued - tag=" + tag + " : cmd=" + strOut);
 
         }
@@ -850,11 +842,10 @@ namespace Drasafen.H2X
             string cmdStart = "RESTORE PRESET ";
 
             string tag = "RECALL_PRESET" + value;
-            string cmd = string.Empty;
 
             string strOut = cmdStart + value + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::RecallPreset: queued - tag=" + tag + " : cmd=" + strOut);
         }
 
@@ -871,12 +862,11 @@ namespace Drasafen.H2X
             string cmdStart = "SAVE PRESET_V ";
 
             string tag = "SAVE_PRESET_V" + value;
-            string cmd = string.Empty;
 
 
             string strOut = cmdStart + value + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::SetPresetV: queued - tag=" + tag + " : cmd=" + strOut);
 
         }
@@ -892,11 +882,10 @@ namespace Drasafen.H2X
             string cmdStart = "RESTORE PRESET_V ";
 
             string tag = "RECALL_PRESET_V" + value;
-            string cmd = string.Empty;
 
             string strOut = cmdStart + value + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::RecallPresetV: queued - tag=" + tag + " : cmd=" + strOut);
         }
 
@@ -914,12 +903,11 @@ namespace Drasafen.H2X
             string cmdStart = "SAVE PRESET_A ";
 
             string tag = "SAVE_PRESET_A" + value;
-            string cmd = string.Empty;
 
 
             string strOut = cmdStart + value + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::SetPresetA: queued - tag=" + tag + " : cmd=" + strOut);
 
         }
@@ -935,11 +923,10 @@ namespace Drasafen.H2X
             string cmdStart = "RESTORE PRESET_A ";
 
             string tag = "RECALL_PRESET_A" + value;
-            string cmd = string.Empty;
 
             string strOut = cmdStart + value + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::RecallPresetA: queued - tag=" + tag + " : cmd=" + strOut);
         }
 
@@ -950,13 +937,12 @@ namespace Drasafen.H2X
             string cmdStart = "SET AUDIOSW_M ";
 
             string tag = "AUDIO_MODE" + value;
-            string cmd = string.Empty;
             // Only exactly 1 sends on; any other value sends off.
             string onOrOff = value == 1 ? "on" : "off";
 
             string strOut = cmdStart + onOrOff + "\r\n";
 
-            _msgHandlerNew.AddMessage(new MessageItem(strOut, tag, 10000, 0));
+            _msgHandler.AddMessage(new MessageItem(strOut, tag, 10000, 0));
             _debug.PrintLine("DrasaFen_H2x::SetAudioSWMode: queued - tag=" + tag + " : cmd=" + strOut);
 
         }
@@ -976,16 +962,16 @@ namespace Drasafen.H2X
 
 
             var tcpConn = new TCPSocketClient();
-            // The third argument, 32000, is handed to TCPSocketClient.Initialise as given.
-            tcpConn.Initialise(Ip_Address, Port, 32000);
+            // The third argument is the link's buffer size.
+            tcpConn.Initialise(Ip_Address, Port, TCPSocketClient.DEFAULT_BUFFERSIZE);
             // Replaces the handler built in the constructor, so commands queued before connecting
             // go to the old handler; a handler from an earlier connection is closed first.
-            _msgHandlerNew.CloseComms();
-            _msgHandlerNew = new DrasafenMsgHandler(this);
+            _msgHandler.CloseComms();
+            _msgHandler = new DrasafenMsgHandler(this);
             // Subscribe before OpenComms so the first state change is not missed.
-            _msgHandlerNew.onConnectStateChanged += ConnectionStateChanged;
-            _msgHandlerNew.Initialize(tcpConn);
-            _msgHandlerNew.OpenComms();
+            _msgHandler.onConnectStateChanged += ConnectionStateChanged;
+            _msgHandler.Initialize(tcpConn);
+            _msgHandler.OpenComms();
 
             CreateConnection();
 
@@ -1000,11 +986,11 @@ namespace Drasafen.H2X
             _serialPort.SerialTxDelegate = serialOut;
             _debug.PrintLine("Serial connection created");
 
-            _msgHandlerNew.CloseComms();
-            _msgHandlerNew = new DrasafenMsgHandler(this);
-            _msgHandlerNew.onConnectStateChanged += ConnectionStateChanged;
-            _msgHandlerNew.Initialize(_serialPort);
-            _msgHandlerNew.OpenComms();
+            _msgHandler.CloseComms();
+            _msgHandler = new DrasafenMsgHandler(this);
+            _msgHandler.onConnectStateChanged += ConnectionStateChanged;
+            _msgHandler.Initialize(_serialPort);
+            _msgHandler.OpenComms();
 
             CreateConnection();
         }
