@@ -53,7 +53,7 @@ namespace Drasafen.H2X
 							int fullSerLen = 6 + len;
 							if (newBuf.Length >= fullSerLen) {
 								// we have a complete message
-								// processes and remove from outpBuf
+								// processes and remove from inpBuf
 
 								string msg = newBuf.Substring (6, len);
 								_debug.PrintLine ("complete message=" + msg);
@@ -74,14 +74,14 @@ namespace Drasafen.H2X
 		}
 
 
-		// converts an ASC I string to int
+		// converts an ASCII string to int
 
 		private int StringCharToInt(string inpString)
 		{
-			int money = -1;
+			int charCode = -1;
 			byte[] ba = Encoding.ASCII.GetBytes (inpString);
-			money = ba [0];
-			return money;
+			charCode = ba [0];
+			return charCode;
 		}
 
 		protected override String OnHandleInput(string inputBuffer, MessageItem lastSent, out bool more, out bool async)
