@@ -198,7 +198,7 @@ namespace Janus.MessageHandler
                 {
                     if (itm.Message != null && itm.Tag == tag)
                     {
-                        // Removal starts only at a block head; a BLOCKMIDDLE with no start in
+                        // Removal starts only at a block head; an INBLOCK with no start in
                         // front is left alone.
                         removeFlag = removeFlag ? true : (itm.TagBlock == BlockTagsType.BLOCKSTART || itm.TagBlock == BlockTagsType.SINGLE);
                         if (removeFlag)
@@ -398,8 +398,6 @@ namespace Janus.MessageHandler
                 }
             }
 
-            Encoding uTF8Encoding = Encoding.UTF8;
-
             // byte[] goes out as is, HTTPMsg goes to an ExtendedCommsInterface, and anything else
             // is sent as UTF-8 text of ToString().
             if (msg.Message.GetType() == typeof(byte[]))
@@ -417,7 +415,7 @@ namespace Janus.MessageHandler
                 //: if port has character spacing then start timer
                 if (!_characterSpacing)
                 {
-                    var dataAsBytes = uTF8Encoding.GetBytes((msg.Message.ToString()).ToCharArray());
+                    var dataAsBytes = Encoding.UTF8.GetBytes(msg.Message.ToString());
                     _comms.SendData(dataAsBytes);
                 }
                 else
@@ -427,7 +425,7 @@ namespace Janus.MessageHandler
                     // Only the first character goes out now; the rest follow one per echo. An
                     // empty string throws here.
                     _spacedChar = msg.Message.ToString()[0];
-                    var dataAsBytes = uTF8Encoding.GetBytes((_spacedChar.ToString()).ToCharArray());
+                    var dataAsBytes = Encoding.UTF8.GetBytes(_spacedChar.ToString());
                     _comms.SendData(dataAsBytes);
                     _spacedData = msg.Message.ToString().Substring(1);
                     _spacedTimeout = msg.Timeout;
@@ -560,14 +558,14 @@ namespace Janus.MessageHandler
                 // stay open.
                 MessageItem last = _currentMessage;
                 bool retryLastSent;
-                string _inputRemainder = OnHandleInputOnClose(_inputBuffer, last, out retryLastSent);
-                if (_inputRemainder == null)
+                string inputRemainder = OnHandleInputOnClose(_inputBuffer, last, out retryLastSent);
+                if (inputRemainder == null)
                 {
                     retryLastSent = true;
                 }
                 else
                 {
-                    _inputBuffer = _inputRemainder;
+                    _inputBuffer = inputRemainder;
                 }
 
                 if (_currentMessage != null)
@@ -878,8 +876,7 @@ namespace Janus.MessageHandler
         private void EchoTimeOut(AsyncTimer firedBy)
         {
             StartEchoTimer();
-            Encoding uTF8Encoding = Encoding.UTF8;
-            var dataAsBytes = uTF8Encoding.GetBytes((_spacedChar.ToString()).ToCharArray());
+            var dataAsBytes = Encoding.UTF8.GetBytes(_spacedChar.ToString());
             _comms.SendData(dataAsBytes);
         }
 
@@ -909,8 +906,7 @@ namespace Janus.MessageHandler
                     StartEchoTimer();
                 }
 
-                Encoding uTF8Encoding = Encoding.UTF8;
-                var dataAsBytes = uTF8Encoding.GetBytes((_spacedChar.ToString()).ToCharArray());
+                var dataAsBytes = Encoding.UTF8.GetBytes(_spacedChar.ToString());
                 _comms.SendData(dataAsBytes);
             }
         }
