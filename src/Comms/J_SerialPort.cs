@@ -49,7 +49,7 @@ namespace Janus.Comms
 		}
 
 		/// <summary>
-		/// part 5 delegate to receive serial data in SIMPL and pass it into csharp
+		/// Delegate to receive serial data in SIMPL and pass it into csharp
 		/// </summary>
 		/// <param name="msg">The serial message in a SimplSharpString</param>
         public void SimplRxSerialMessage(SimplSharpString msg)
@@ -65,12 +65,12 @@ namespace Janus.Comms
             ReceivedFromNetworkEventHandler receivedFromNetwork = onReceivedFromNetwork;
             if (null != dataRX)
             {
-                bytes = System.Text.Encoding.Default.GetBytes(rx.ToString());
+                bytes = System.Text.Encoding.Default.GetBytes(rx);
                 dataRX(this, bytes);
             }
             if (null != receivedFromNetwork)
             {
-				bytes = System.Text.Encoding.Default.GetBytes(rx.ToString());
+				bytes = System.Text.Encoding.Default.GetBytes(rx);
                 receivedFromNetwork(bytes);
             }
         }
@@ -85,7 +85,7 @@ namespace Janus.Comms
 		}
 		
 		/// <summary>
-		///  Part1:  CS Develoer sends data with this Method
+		/// CS Developer sends data with this Method
 		/// - Usually contains String to serial port...but not required
 		/// </summary>
 		/// <param name="msg">CS Spec:  sends dataout to the Serial Port via SIMPLSharp String</param>
@@ -98,7 +98,7 @@ namespace Janus.Comms
 				_debug.PrintLine("Please call SetSerialTxDelegate before sending serial message");
 		}
 
-        #region ICommsClient implementation
+        #region CommsInterface implementation
 
         public bool IsConnected
         {
