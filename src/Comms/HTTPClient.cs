@@ -102,8 +102,6 @@ namespace Janus.Comms
 				HttpClientRequest request = new HttpClientRequest();
 				using HttpClient client = new HttpClient();
 				
-				UrlParser uriPath = new UrlParser( url );
-
 				myDebugger.PrintLine("PostRequest url=" + url);
 				myDebugger.PrintLine("PostRequest postData=" + postData);
 

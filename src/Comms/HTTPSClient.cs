@@ -329,7 +329,7 @@ namespace Janus.Comms
 
     public class HTTPSClient : HTTPClientBase
     {
-        private static bool testIsDoingIt = false;
+        private static bool _requestInProgress = false;
 
         public override String DerivedGetRequest(String url, Dictionary<String, String> headers, out Dictionary<String, String> respHeaders)
         {
@@ -337,13 +337,13 @@ namespace Janus.Comms
             String str = null;
             respHeaders = new Dictionary<String, String>();
 
-            if (testIsDoingIt)
+            if (_requestInProgress)
             {
                 myDebugger.PrintLine("Already doing a request, can't process " + url);
                 return str;
             }
 
-            testIsDoingIt = true;
+            _requestInProgress = true;
 
             try
             {
@@ -386,7 +386,7 @@ namespace Janus.Comms
                 myDebugger.PrintLine("Exception: " + ex.ToString());
             }
 
-            testIsDoingIt = false;
+            _requestInProgress = false;
             return str;
         }
 
@@ -408,7 +408,6 @@ namespace Janus.Comms
             {
                 HttpsClientRequest req = new HttpsClientRequest();
                 using HttpsClient client = new HttpsClient();
-                UrlParser url_parser = new UrlParser(url);
 
                 if (null != headers)
                 {
