@@ -114,7 +114,7 @@ namespace Janus.Discovery
 				myDebugger.PrintLine("DataReceive: " + dataString);
                 if (-1 != locationIndex)
                 {
-                    string urlString = dataString.Substring(locationIndex + 9).TrimStart(new Char[] {});
+                    string urlString = dataString.Substring(locationIndex + 9).TrimStart();
 					myDebugger.PrintLine("location: " + urlString);
                     locationIndex = urlString.IndexOf("\r\n");
                     if (-1 != locationIndex)
@@ -140,18 +140,18 @@ namespace Janus.Discovery
                                 UpnpDevice device = null;
                                 try
                                 {
-									var x = Element.Parse(dataResult);
-									var y = x.GetElement("device");
+									var description = Element.Parse(dataResult);
+									var deviceElement = description.GetElement("device");
 									device = new UpnpDevice();
-									device.DeviceType = y.GetElement("deviceType").GetValueAsString();
-									device.FriendlyName = y.GetElement("friendlyName").GetValueAsString();
-									device.Manufacturer = y.GetElement("manufacturer").GetValueAsString();
-									device.ManufacturerUrl = y.GetElement("manufacturerURL").GetValueAsString();
-									device.ModelDescription = y.GetElement("modelDescription").GetValueAsString();
-									device.ModelName = y.GetElement("modelName").GetValueAsString();
-									device.ModelNumber = y.GetElement("modelNumber").GetValueAsString();
-									device.SerialNumber = y.GetElement("serialNumber").GetValueAsString();
-									device.Udn = y.GetElement("UDN").GetValueAsString();
+									device.DeviceType = deviceElement.GetElement("deviceType").GetValueAsString();
+									device.FriendlyName = deviceElement.GetElement("friendlyName").GetValueAsString();
+									device.Manufacturer = deviceElement.GetElement("manufacturer").GetValueAsString();
+									device.ManufacturerUrl = deviceElement.GetElement("manufacturerURL").GetValueAsString();
+									device.ModelDescription = deviceElement.GetElement("modelDescription").GetValueAsString();
+									device.ModelName = deviceElement.GetElement("modelName").GetValueAsString();
+									device.ModelNumber = deviceElement.GetElement("modelNumber").GetValueAsString();
+									device.SerialNumber = deviceElement.GetElement("serialNumber").GetValueAsString();
+									device.Udn = deviceElement.GetElement("UDN").GetValueAsString();
 									device.Ip = ipString;
 									myDebugger.PrintLine ("Found " + device.Manufacturer + " " + device.ModelName);
 								}
