@@ -155,17 +155,15 @@ namespace Janus.Xml
 			XElement el = null;
 			var ns = _element.GetDefaultNamespace();
 
-			string name;
 			foreach (string key in fullName.Split ('.')) 
 			{
-				name = key;
 				if (el == null)
 				{
-					el = _element.Element(ns + name);
+					el = _element.Element(ns + key);
 				}
 				else
 				{
-					el = el.Element(ns + name);
+					el = el.Element(ns + key);
 				}
 
 				if (el == null)
@@ -246,7 +244,7 @@ namespace Janus.Xml
 			
 			if(val != null)
 			{
-				int? number = Janus.Utils.Int.ParseOrNull(val as string);
+				int? number = Janus.Utils.Int.ParseOrNull(val);
 				
 				if(number == null)
 				{
@@ -298,7 +296,7 @@ namespace Janus.Xml
 			
 			if(val != null)
 			{
-				long? number = Janus.Utils.Long.ParseOrNull(val as string);
+				long? number = Janus.Utils.Long.ParseOrNull(val);
 				
 				if(number == null)
 				{
@@ -324,14 +322,14 @@ namespace Janus.Xml
 			
 			if(val != null)
 			{
-				bool? number = Janus.Utils.Boolean.ParseOrNull(val as string);
+				bool? boolean = Janus.Utils.Boolean.ParseOrNull(val);
 				
-				if(number == null)
+				if(boolean == null)
 				{
 					_debug.PrintLine("Unable to parse \"{0}\" as bool", val);
 				}
 				
-				return number;
+				return boolean;
 			}
 			else
 			{
@@ -364,7 +362,7 @@ namespace Janus.Xml
 			
 			if(val != null)
 			{
-				int? number = Janus.Utils.Int.ParseOrNull(val as string);
+				int? number = Janus.Utils.Int.ParseOrNull(val);
 				
 				if(number == null)
 				{
@@ -386,14 +384,14 @@ namespace Janus.Xml
 			
 			if(val != null)
 			{
-				bool? number = Janus.Utils.Boolean.ParseOrNull(val as string);
+				bool? boolean = Janus.Utils.Boolean.ParseOrNull(val);
 				
-				if(number == null)
+				if(boolean == null)
 				{
 					_debug.PrintLine("Unable to parse \"{0}\" as bool", val);
 				}
 				
-				return number;
+				return boolean;
 			}
 			else
 			{
