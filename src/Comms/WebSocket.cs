@@ -214,7 +214,7 @@ namespace Janus.Comms
             else if (theData.Length <= UInt16.MaxValue)
             {
                 extendedSizeAndMask = new byte[3];
-                extendedSizeAndMask[0] = (byte)0xFE;
+                extendedSizeAndMask[0] = 0xFE;
                 extendedSizeAndMask[1] = (byte)(theData.Length >> 8);
                 extendedSizeAndMask[2] = (byte)(theData.Length & 0x00FF);
             }
@@ -239,7 +239,7 @@ namespace Janus.Comms
 
             packet = new byte[1 + extendedSizeAndMask.Length + mask.Length + theData.Length];
 
-            packet[0] = (byte)0x81; //FIN = 1, opcode 0x01 UTF-8 Text
+            packet[0] = 0x81; //FIN = 1, opcode 0x01 UTF-8 Text
 
             int packPos = 1;
             for (int i = 0; i < extendedSizeAndMask.Length; i++, packPos++)
@@ -407,7 +407,7 @@ namespace Janus.Comms
                                             for (int m = 0; m < packetSize; m++)
                                                 packetData[m] = (byte)(RXBuffer[headerSize + m] ^ mask[m % 4]);
                                             byte[] ret = ToWebSocketPacket(packetData);
-                                            ret[0] = (byte)0x8A;
+                                            ret[0] = 0x8A;
                                             tcpClient.SendDataASync(ret);
                                             packetData = new byte[0];
                                             break;
@@ -497,7 +497,7 @@ namespace Janus.Comms
         public void SendPing()
         {
             byte[] ret = ToWebSocketPacket(Encoding.ASCII.GetBytes("PING"));
-            ret[0] = (byte)0x89;
+            ret[0] = 0x89;
             tcpClient.SendDataASync(ret);
         }
 

@@ -243,7 +243,7 @@ namespace Janus.Debug
 
                             // Copies the keys first because EnablePrinter and DisablePrinter write
                             // into the dictionary during the loop.
-                            var names = Instance._allPrinters.Keys.Select (s => s).ToArray ();
+                            var names = Instance._allPrinters.Keys.ToArray ();
                             if( command [2] == "-on") 
                             {
                                 foreach (var name in names)

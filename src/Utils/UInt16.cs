@@ -11,8 +11,8 @@ namespace Janus.Utils
         /// <returns>ushort or null</returns>
         public static ushort? ParseOrNull(string value)
         {
-			long? rhs = Long.ParseOrNull(value);
-			return rhs == null || rhs < ushort.MinValue || rhs > ushort.MaxValue ? (ushort?)null : (ushort)rhs;
+			long? number = Long.ParseOrNull(value);
+			return number == null || number < ushort.MinValue || number > ushort.MaxValue ? (ushort?)null : (ushort)number;
         }
 	}
 }
