@@ -387,11 +387,11 @@ namespace Drasafen.H2X
         /// </summary>
         public void ConsoleCommand(SimplSharpString cmd)
         {
-            var commandUpper = cmd.ToString().Split(' ');
+            var commandWords = cmd.ToString().Split(' ');
 
-            if (commandUpper[0].ToLower().Contains("debug"))
+            if (commandWords[0].ToLower().Contains("debug"))
             {
-                Janus.Debug.Manager.ConsoleCommand(commandUpper);
+                Janus.Debug.Manager.ConsoleCommand(commandWords);
                 _debug.PrintLine("Debugging has been enabled");
             }
         }
